@@ -68,11 +68,13 @@ namespace LogLib
 
             if (!Directory.Exists(".\\log"))
                 Directory.CreateDirectory(".\\log");
-            // After logCountPerFile messages the writer is dropped so the next write opens a new
-            // file; the old writer is not closed.
+            // After logCountPerFile messages the writer is closed and dropped so the next write
+            // opens a new file, or appends to the same one within the same second.
             if (logCount == logCountPerFile)
             {
                 logCount = 0;
+                if (sw != null)
+                    sw.Close();
                 sw = null;
             }
 
@@ -99,7 +101,7 @@ namespace LogLib
         /// </summary>
         public StreamWriter CreateLogFile(string fileName)
         {
-            StreamWriter sw = new StreamWriter(fileName);
+            StreamWriter sw = new StreamWriter(fileName, true);
             int minValIndex;
             TimeSpan timeSpan;
             Microsoft.Win32.RegistryKey local = Microsoft.Win32.Registry.LocalMachine;

@@ -20,7 +20,7 @@ namespace LogLib.Tests
 
         public void Dispose()
         {
-            foreach (string programName in new[] { "TestWriteLine", "TestRolling", "TestCreate", "TestMissing" })
+            foreach (string programName in new[] { "TestWriteLine", "TestRolling", "TestBurst", "TestCreate", "TestMissing" })
                 Registry.LocalMachine.DeleteSubKeyTree(Key + programName, false);
         }
 
@@ -75,6 +75,18 @@ namespace LogLib.Tests
             Assert.Equal(2, files.Length);
             Assert.Equal(new[] { "one", "two" }, Messages(files[0]));
             Assert.Equal(new[] { "three" }, Messages(files[1]));
+        }
+
+        [Fact]
+        public void RollingWithinOneSecondKeepsEveryMessage()
+        {
+            ILog log = new Log(2, "burst", "TestBurst", 10);
+            string[] messages = Enumerable.Range(1, 10).Select(i => "message " + i).ToArray();
+            foreach (string message in messages)
+                log.WriteLine(message);
+
+            // The ten calls may straddle a change of second, and so two file names.
+            Assert.Equal(messages, RecordedFiles("TestBurst").SelectMany(Messages));
         }
 
         [Fact]

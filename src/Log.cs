@@ -102,44 +102,53 @@ namespace LogLib
         public StreamWriter CreateLogFile(string fileName)
         {
             StreamWriter sw = new StreamWriter(fileName, true);
-            int minValIndex;
-            TimeSpan timeSpan;
-            Microsoft.Win32.RegistryKey local = Microsoft.Win32.Registry.LocalMachine;
-            local = local.OpenSubKey("SOFTWARE", true);
-            Microsoft.Win32.RegistryKey telrivelKey = local.OpenSubKey("Telrivel", true);
-            if (telrivelKey == null)
-                telrivelKey = local.CreateSubKey("Telrivel");
-            Microsoft.Win32.RegistryKey logKey = telrivelKey.OpenSubKey("Log", true);
-            if (logKey == null)
-                logKey = telrivelKey.CreateSubKey("Log");
-            Microsoft.Win32.RegistryKey programKey = logKey.OpenSubKey(this.programName, true);
-            if (programKey == null)
-                programKey = logKey.CreateSubKey(programName);
-            // The value name is the file path itself, which is what the cleanup loop below
-            // deletes.
-            programKey.SetValue(fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Microsoft.Win32.RegistryValueKind.String);
-            string[] logFileName = programKey.GetValueNames();
-            while (logFileName.Length > logFileCount)
+            // A failure after the file is opened closes it before passing the exception on.
+            try
             {
-                minValIndex = 0;
-                timeSpan = new TimeSpan();
-                // Picks the entry with the largest age, that is the oldest stored timestamp; if
-                // every age is zero, index 0 is removed.
-                for (int i = 0;i<logFileName.Length; i++)
+                int minValIndex;
+                TimeSpan timeSpan;
+                Microsoft.Win32.RegistryKey local = Microsoft.Win32.Registry.LocalMachine;
+                local = local.OpenSubKey("SOFTWARE", true);
+                Microsoft.Win32.RegistryKey telrivelKey = local.OpenSubKey("Telrivel", true);
+                if (telrivelKey == null)
+                    telrivelKey = local.CreateSubKey("Telrivel");
+                Microsoft.Win32.RegistryKey logKey = telrivelKey.OpenSubKey("Log", true);
+                if (logKey == null)
+                    logKey = telrivelKey.CreateSubKey("Log");
+                Microsoft.Win32.RegistryKey programKey = logKey.OpenSubKey(this.programName, true);
+                if (programKey == null)
+                    programKey = logKey.CreateSubKey(programName);
+                // The value name is the file path itself, which is what the cleanup loop below
+                // deletes.
+                programKey.SetValue(fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Microsoft.Win32.RegistryValueKind.String);
+                string[] logFileName = programKey.GetValueNames();
+                while (logFileName.Length > logFileCount)
                 {
-                    if (DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString()) > timeSpan)
+                    minValIndex = 0;
+                    timeSpan = new TimeSpan();
+                    // Picks the entry with the largest age, that is the oldest stored timestamp; if
+                    // every age is zero, index 0 is removed.
+                    for (int i = 0;i<logFileName.Length; i++)
                     {
-                        minValIndex = i;
-                        timeSpan = DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString());
+                        if (DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString()) > timeSpan)
+                        {
+                            minValIndex = i;
+                            timeSpan = DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString());
+                        }
                     }
+                    programKey.DeleteValue(logFileName[minValIndex]);
+                    // The registry value is removed before the file, so a missing file does not leave
+                    // a stale entry.
+                    File.Delete(logFileName[minValIndex]);
+                    logFileName = programKey.GetValueNames();
                 }
-                programKey.DeleteValue(logFileName[minValIndex]);
-                // The registry value is removed before the file, so a missing file does not leave
-                // a stale entry.
-                File.Delete(logFileName[minValIndex]);
-                logFileName = programKey.GetValueNames();
+                local.Flush();             
             }
-            local.Flush();             
+            catch
+            {
+                sw.Close();
+                throw;
+            }
             return sw;
         }
 

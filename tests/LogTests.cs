@@ -122,6 +122,14 @@ namespace LogLib.Tests
 
             Assert.Matches("^" + Stamp + "first\r?\n" + Stamp + "second\r?\n$", console);
             Assert.Empty(RecordedFiles("TestMissing"));
+
+            // A program name too long for a registry key fails after the file is opened, which is
+            // then closed again.
+            new Log(100, "registry", new string('x', 256), 10).WriteLine("third");
+            string[] files = Directory.GetFiles("log", "registry*.log");
+            Assert.NotEmpty(files);
+            foreach (string file in files)
+                new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
     }
 }

@@ -121,26 +121,26 @@ namespace LogLib
                 // The value name is the file path itself, which is what the cleanup loop below
                 // deletes.
                 programKey.SetValue(fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Microsoft.Win32.RegistryValueKind.String);
-                string[] logFileName = programKey.GetValueNames();
-                while (logFileName.Length > logFileCount)
+                string[] logFileNames = programKey.GetValueNames();
+                while (logFileNames.Length > logFileCount)
                 {
                     minValIndex = 0;
                     timeSpan = new TimeSpan();
                     // Picks the entry with the largest age, that is the oldest stored timestamp; if
                     // every age is zero, index 0 is removed.
-                    for (int i = 0;i<logFileName.Length; i++)
+                    for (int i = 0;i<logFileNames.Length; i++)
                     {
-                        if (DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString()) > timeSpan)
+                        if (DateTime.Now - DateTime.Parse(programKey.GetValue(logFileNames[i]).ToString()) > timeSpan)
                         {
                             minValIndex = i;
-                            timeSpan = DateTime.Now - DateTime.Parse(programKey.GetValue(logFileName[i]).ToString());
+                            timeSpan = DateTime.Now - DateTime.Parse(programKey.GetValue(logFileNames[i]).ToString());
                         }
                     }
-                    programKey.DeleteValue(logFileName[minValIndex]);
+                    programKey.DeleteValue(logFileNames[minValIndex]);
                     // The registry value is removed before the file, so a missing file does not leave
                     // a stale entry.
-                    File.Delete(logFileName[minValIndex]);
-                    logFileName = programKey.GetValueNames();
+                    File.Delete(logFileNames[minValIndex]);
+                    logFileNames = programKey.GetValueNames();
                 }
                 local.Flush();             
             }
